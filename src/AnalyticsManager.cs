@@ -12,7 +12,7 @@ namespace AutoSection
     /// </summary>
     public static class AnalyticsManager
     {
-        public static void LogAction(string actionType, SectionLogic logic, long elapsedMs, bool isSuccess, string errorMessage = "", int trialDaysLeft = 0)
+        public static Task LogAction(string actionType, SectionLogic logic, long elapsedMs = 0, bool isSuccess = true, string errorMessage = "", int trialDaysLeft = 0)
         {
             try
             {
@@ -124,9 +124,10 @@ namespace AutoSection
                             
                 // Fire-and-forget: the task is not awaited, so send failures are not seen by the
                 // caller.
-                Task.Run(() => LicenseManager.SendUsageLog(json));
+                return Task.Run(() => LicenseManager.SendUsageLog(json));
             }
             catch { }
+            return Task.CompletedTask;
         }
     }
 }

@@ -261,7 +261,7 @@ Any violation of this agreement will result in immediate termination of your lic
     public class TrialForm : Dialog<bool>
     {
         public string UserEmail { get; private set; } = "";
-        private SectionLogic _logic;
+        private SectionLogic _logic = new SectionLogic();
 
         /// <summary>
         /// Returns null when the embedded logo resource is absent or cannot be decoded, so the
@@ -421,8 +421,8 @@ Any violation of this agreement will result in immediate termination of your lic
             }
 
             btnBuy.Click += (s, e) => {
-                // _logic is never assigned in this class, so LogAction gets null; it fails inside
-                // its own try and nothing is logged.
+                // The dialog's own SectionLogic holds no picks, so the record reports empty
+                // geometry with the default options.
                 AnalyticsManager.LogAction("Click_Buy_From_TrialForm", _logic, 0, true);
                 try
                 {

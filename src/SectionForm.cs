@@ -1259,7 +1259,8 @@ namespace AutoSection
 
         /// <summary>
         /// Rebuilds every status label from the shared logic. Status labels use the system disabled
-        /// color when empty, while the pick handlers use a fixed grey.
+        /// color when empty, while the pick handlers use a fixed grey; a locked PRO row keeps its
+        /// "PRO ONLY" label when empty.
         /// </summary>
         public void RefreshUIStatus()
         {
@@ -1323,14 +1324,14 @@ namespace AutoSection
                 lblBicycleStatus.Text = $"{_logic.BicycleSurfaces.Count} Path(s) Selected" + (_logic.BicycleSurfaces.Count == 2000 ? " (Max Limit)" : "");
                 lblBicycleStatus.TextColor = _logic.BicycleSurfaces.Count == 2000 ? Colors.Orange : Colors.Green;
             }
-            else { lblBicycleStatus.Text = "None"; lblBicycleStatus.TextColor = disabledColor; }
+            else if (chkIncludeBicycles.Enabled) { lblBicycleStatus.Text = "None"; lblBicycleStatus.TextColor = disabledColor; }
 
             if (_logic.PropertyLines != null && _logic.PropertyLines.Count > 0)
             {
                 lblPropertyLineStatus.Text = $"{_logic.PropertyLines.Count} Boundary(s) Selected";
                 lblPropertyLineStatus.TextColor = Colors.Green;
             }
-            else { lblPropertyLineStatus.Text = "None"; lblPropertyLineStatus.TextColor = disabledColor; }
+            else if (chkIncludePropertyLine.Enabled) { lblPropertyLineStatus.Text = "None"; lblPropertyLineStatus.TextColor = disabledColor; }
 
             UpdateButtonState();
         }

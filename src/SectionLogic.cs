@@ -892,11 +892,13 @@ namespace AutoSection {
                 var p2 = pl[1];
                 double slope = GetSlope(p1, p2);
 
-                for (int i = 1; i < pl.Count - 1; i++)
+                // One pass past the last segment (with an infinite slope) closes the run still
+                // open, so it is evaluated like any other.
+                for (int i = 1; i < pl.Count; i++)
                 {
                     var nextP1 = pl[i];
-                    var nextP2 = pl[i + 1];
-                    double nextSlope = GetSlope(nextP1, nextP2);
+                    var nextP2 = pl[Math.Min(i + 1, pl.Count - 1)];
+                    double nextSlope = i < pl.Count - 1 ? GetSlope(nextP1, nextP2) : double.PositiveInfinity;
                     
                     // Consecutive polyline segments whose slopes differ by at most SlopeTolerance
                     // percentage points merge into one run. The run's slope is then recomputed
@@ -998,7 +1000,6 @@ namespace AutoSection {
                             }
                         }
                         // After a run is closed, the next run starts at the segment that broke it.
-                        // A run still open when the loop ends is never evaluated for a label.
                         p1 = nextP1;
                         p2 = nextP2;
                         slope = nextSlope;
