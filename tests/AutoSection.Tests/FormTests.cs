@@ -77,6 +77,8 @@ namespace AutoSection.Tests
 
             form.btnUpdate.PerformClick();
             Assert.True(form.btnZoomToSection.Enabled);
+            Doc.Objects.UnselectAll();
+            Doc.Objects.Select(CurveId);
             form.btnZoomToSection.PerformClick();
             Assert.Contains("Zoomed to selected", History);
             var expected = BoundingBox.Empty;
@@ -183,7 +185,7 @@ namespace AutoSection.Tests
             try { form.btnUpdate.PerformClick(); }
             finally { CultureInfo.CurrentCulture = culture; }
 
-            var line = LicenseServer.WaitFor("\"actionType\":\"Update\"");
+            var line = LicenseServer.WaitFor("\"modelUnits\":\"Millimeters\"");
             var record = JsonDocument.Parse(line.Substring(line.IndexOf('{'))).RootElement;
             Assert.Equal(LicenseManager.GetMachineId(), record.GetProperty("machineId").GetString());
             Assert.Equal("Success", record.GetProperty("status").GetString());
