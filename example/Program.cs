@@ -11,7 +11,8 @@ using Rhino.Input.Custom;
 using Rhino.UI.Headless;
 
 // A fresh user folder: every run is a first install.
-Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "autosection-example-" + Guid.NewGuid().ToString("N")));
+var userFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "autosection-example-" + Guid.NewGuid().ToString("N")));
+Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", userFolder.FullName);
 if (Environment.GetEnvironmentVariable("AUTOSECTION_SERVER_URL") == null)
     Console.WriteLine("AUTOSECTION_SERVER_URL is not set: the licence server is the vendor's (offline here).");
 

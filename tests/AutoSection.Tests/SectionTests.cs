@@ -47,6 +47,7 @@ namespace AutoSection.Tests
             var form = FormWithSite();
             var progress = new List<string>();
             form.lblProgress.TextChanged += (s, e) => progress.Add(form.lblProgress.Text);
+            form.chkSlopeArrow.Checked = true;
             form.btnUpdate.PerformClick();
 
             Assert.Equal(new[] { "Generating Section 1 out of 1...", "" }, progress);
@@ -59,6 +60,7 @@ namespace AutoSection.Tests
             Assert.Equal(2, annotations.Count(t => t == "B1"));
             Assert.Equal(4, annotations.Count(t => t.StartsWith("+")));
             Assert.Equal("4.0%", Assert.Single(annotations, t => t.EndsWith("%")));
+            Assert.Single(OnLayer("SEC-Annotations"), o => o.Geometry is PolylineCurve);
             Assert.Single(OnLayer("SEC-HATCH-Cut"));
             Assert.Single(OnLayer("SEC-HATCH-Fill"));
             Assert.NotEmpty(OnLayer("SEC-HATCH-Earth"));

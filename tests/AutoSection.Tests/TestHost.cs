@@ -108,8 +108,7 @@ namespace AutoSection.Tests
         protected static string History => RhinoApp.CommandHistoryWindowText;
 
         /// <summary>The section form the command keeps open, or null.</summary>
-        protected static SectionForm OpenForm =>
-            (SectionForm)typeof(AutoSectionCommand).GetField("_formInstance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        protected static SectionForm OpenForm => HeadlessEto.ShownWindows.OfType<SectionForm>().SingleOrDefault();
 
         protected static T Find<T>(Container root, string text = null) where T : Control =>
             root.Children.OfType<T>().FirstOrDefault(c => text == null || (c as TextControl)?.Text == text);

@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's geometry kernel (RhinoCommon): Intersection (BrepBrep, CurveCurve, RayShoot) and its results.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -8,28 +7,17 @@ namespace Rhino.Geometry.Intersect
 {
     public class IntersectionEvent
     {
-        public bool IsPoint => !IsOverlap;
         public bool IsOverlap { get; internal set; }
         public Point3d PointA { get; internal set; }
-        public Point3d PointB { get; internal set; }
-        public Point3d PointA2 { get; internal set; }
-        public Point3d PointB2 { get; internal set; }
         public double ParameterA { get; internal set; }
-        public double ParameterB { get; internal set; }
-        public Interval OverlapA => new Interval(ParameterA, IsOverlap ? ParameterA2 : ParameterA);
-        public Interval OverlapB => new Interval(ParameterB, IsOverlap ? ParameterB2 : ParameterB);
-        internal double ParameterA2, ParameterB2;
     }
 
-    public class CurveIntersections : IEnumerable<IntersectionEvent>, IDisposable
+    public class CurveIntersections
     {
         readonly List<IntersectionEvent> events;
         internal CurveIntersections(List<IntersectionEvent> e) { events = e; }
         public int Count => events.Count;
-        public IntersectionEvent this[int index] => events[index];
         public IEnumerator<IntersectionEvent> GetEnumerator() => events.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public void Dispose() { }
     }
 
     public static class Intersection
@@ -59,7 +47,7 @@ namespace Rhino.Geometry.Intersect
             return true;
         }
 
-        // Crossings of the two polylines within tolerance; PointA lies on curveA, PointB on curveB.
+        // Crossings of the two polylines within tolerance; PointA lies on curveA.
         public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
         {
             var ev = new List<IntersectionEvent>();
@@ -69,26 +57,15 @@ namespace Rhino.Geometry.Intersect
             double la = 0;
             for (int i = 1; i < A.Count; i++)
             {
-                double lenA = A[i - 1].DistanceTo(A[i]), lb = 0;
+                double lenA = A[i - 1].DistanceTo(A[i]);
                 for (int j = 1; j < B.Count; j++)
                 {
-                    double lenB = B[j - 1].DistanceTo(B[j]);
-                    if (SegSeg(A[i - 1], A[i], B[j - 1], B[j], tolerance, out var s0, out var s1, out var t0, out var t1))
+                    if (SegSeg(A[i - 1], A[i], B[j - 1], B[j], tolerance, out var s0, out var s1))
                     {
-                        var e = new IntersectionEvent
-                        {
-                            PointA = A[i - 1] + (A[i] - A[i - 1]) * s0, PointB = B[j - 1] + (B[j] - B[j - 1]) * t0,
-                            ParameterA = la + s0 * lenA, ParameterB = lb + t0 * lenB
-                        };
-                        if ((s1 - s0) * lenA > tolerance)
-                        {
-                            e.IsOverlap = true;
-                            e.PointA2 = A[i - 1] + (A[i] - A[i - 1]) * s1; e.PointB2 = B[j - 1] + (B[j] - B[j - 1]) * t1;
-                            e.ParameterA2 = la + s1 * lenA; e.ParameterB2 = lb + t1 * lenB;
-                        }
+                        var e = new IntersectionEvent { PointA = A[i - 1] + (A[i] - A[i - 1]) * s0, ParameterA = la + s0 * lenA };
+                        if ((s1 - s0) * lenA > tolerance) e.IsOverlap = true;
                         if (!ev.Any(x => !x.IsOverlap && !e.IsOverlap && x.PointA.DistanceTo(e.PointA) <= tolerance)) ev.Add(e);
                     }
-                    lb += lenB;
                 }
                 la += lenA;
             }
@@ -96,9 +73,9 @@ namespace Rhino.Geometry.Intersect
         }
 
         // Closest approach of segments p0p1 and q0q1; overlaps of parallel segments give s0 < s1.
-        static bool SegSeg(Point3d p0, Point3d p1, Point3d q0, Point3d q1, double tol, out double s0, out double s1, out double t0, out double t1)
+        static bool SegSeg(Point3d p0, Point3d p1, Point3d q0, Point3d q1, double tol, out double s0, out double s1)
         {
-            s0 = s1 = t0 = t1 = 0;
+            s0 = s1 = 0;
             Vector3d u = p1 - p0, v = q1 - q0, w = p0 - q0;
             double a = u * u, b = u * v, c = v * v, d = u * w, e = v * w, den = a * c - b * b;
             if (a <= 0 || c <= 0) return false;
@@ -112,10 +89,7 @@ namespace Rhino.Geometry.Intersect
                 double ext = tol / Math.Sqrt(a);
                 if (lo > hi + ext) return false;
                 if (lo > hi) lo = hi = (lo + hi) / 2;
-                var lb = new Line(q0, q1);
                 s0 = lo; s1 = hi;
-                t0 = RhinoMath.Clamp(lb.ClosestParameter(la.PointAt(lo)), 0, 1);
-                t1 = RhinoMath.Clamp(lb.ClosestParameter(la.PointAt(hi)), 0, 1);
                 return true;
             }
             double s = RhinoMath.Clamp((b * e - c * d) / den, 0, 1);
@@ -123,42 +97,33 @@ namespace Rhino.Geometry.Intersect
             s = RhinoMath.Clamp((b * t - d) / a, 0, 1);
             var pa = p0 + u * s; var pb = q0 + v * t;
             if (pa.DistanceTo(pb) > tol) return false;
-            s0 = s1 = s; t0 = t1 = t;
+            s0 = s1 = s;
             return true;
         }
 
-        // First hit on the triangles of breps, meshes and surfaces (hits closer than 1e-9 ignored), then
-        // mirror reflections up to maxReflections points; null when nothing is hit.
+        // First hit on the triangles of breps and meshes (hits closer than 1e-9 ignored); null when nothing is hit.
         public static Point3d[] RayShoot(Ray3d ray, IEnumerable<GeometryBase> geometry, int maxReflections)
         {
             if (geometry == null || maxReflections < 1) return null;
-            var tris = geometry.Where(g => g != null).SelectMany(Geom.TrianglesOf).ToList();
+            var tris = geometry.Where(g => g != null).SelectMany(Geom.TrianglesOf);
             var o = ray.Position; var d = ray.Direction;
             if (!d.Unitize()) return null;
-            var hits = new List<Point3d>();
-            while (hits.Count < maxReflections)
+            double best = double.MaxValue;
+            foreach (var t in tris)
             {
-                double best = double.MaxValue; Vector3d nrm = Vector3d.Zero;
-                foreach (var t in tris)
-                {
-                    Vector3d e1 = t.B - t.A, e2 = t.C - t.A, pv = Vector3d.CrossProduct(d, e2);
-                    double det = e1 * pv;
-                    if (Math.Abs(det) < 1e-14) continue;
-                    var tv = o - t.A;
-                    double u = (tv * pv) / det;
-                    if (u < -1e-12 || u > 1 + 1e-12) continue;
-                    var qv = Vector3d.CrossProduct(tv, e1);
-                    double v = (d * qv) / det;
-                    if (v < -1e-12 || u + v > 1 + 1e-12) continue;
-                    double dist = (e2 * qv) / det;
-                    if (dist > 1e-9 && dist < best) { best = dist; nrm = t.Normal; }
-                }
-                if (best == double.MaxValue) break;
-                o = o + d * best; hits.Add(o);
-                nrm.Unitize();
-                d = d - nrm * (2 * (d * nrm));
+                Vector3d e1 = t.B - t.A, e2 = t.C - t.A, pv = Vector3d.CrossProduct(d, e2);
+                double det = e1 * pv;
+                if (Math.Abs(det) < 1e-14) continue;
+                var tv = o - t.A;
+                double u = (tv * pv) / det;
+                if (u < -1e-12 || u > 1 + 1e-12) continue;
+                var qv = Vector3d.CrossProduct(tv, e1);
+                double v = (d * qv) / det;
+                if (v < -1e-12 || u + v > 1 + 1e-12) continue;
+                double dist = (e2 * qv) / det;
+                if (dist > 1e-9 && dist < best) best = dist;
             }
-            return hits.Count > 0 ? hits.ToArray() : null;
+            return best == double.MaxValue ? null : new[] { o + d * best };
         }
     }
 }

@@ -37,8 +37,6 @@ namespace Rhino.Geometry
         {
             if (g is Brep b) return b.T;
             if (g is Mesh m) return m.Triangles();
-            if (g is Extrusion e) return e.ToBrep(false).T;
-            if (g is Surface s) return s.T;
             return new List<Tri>();
         }
 
@@ -49,8 +47,8 @@ namespace Rhino.Geometry
             return b;
         }
 
-        // Greedy end-to-end chaining of point lists within tol; members lists the pieces of each chain.
-        public static List<List<Point3d>> Chain(List<List<Point3d>> pieces, double tol, bool allowReverse, out List<List<int>> members)
+        // Greedy end-to-end chaining of point lists within tol, reversing pieces as needed; members lists the pieces of each chain.
+        public static List<List<Point3d>> Chain(List<List<Point3d>> pieces, double tol, out List<List<int>> members)
         {
             int n = pieces.Count; var used = new bool[n];
             var chains = new List<List<Point3d>>(); members = new List<List<int>>();
@@ -74,7 +72,6 @@ namespace Rhino.Geometry
                             // side 0 wants a piece starting at the chain end, side 1 one ending at the chain start.
                             double d1 = end.DistanceTo(side == 0 ? pj[0] : pj[pj.Count - 1]);
                             if (d1 <= bd) { bd = d1; best = j; rev = false; }
-                            if (!allowReverse) continue;
                             double d2 = end.DistanceTo(side == 0 ? pj[pj.Count - 1] : pj[0]);
                             if (d2 < bd) { bd = d2; best = j; rev = true; }
                         }
@@ -105,7 +102,7 @@ namespace Rhino.Geometry
                     if ((k[0].DistanceTo(s.a) <= tol && k[1].DistanceTo(s.b) <= tol) || (k[0].DistanceTo(s.b) <= tol && k[1].DistanceTo(s.a) <= tol)) { dup = true; break; }
                 if (!dup) keep.Add(new List<Point3d> { s.a, s.b });
             }
-            var chains = Chain(keep, tol, true, out _);
+            var chains = Chain(keep, tol, out _);
             foreach (var c in chains)
                 for (int i = c.Count - 2; i >= 1; i--) if (c[i].DistanceTo(c[i - 1]) <= tiny) c.RemoveAt(i);
             return chains;

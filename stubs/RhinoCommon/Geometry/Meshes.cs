@@ -1,52 +1,30 @@
 // Stand-in for the CAD host's geometry kernel (RhinoCommon): Mesh, Brep, Surface and Extrusion, held as planar triangles.
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Rhino.Geometry
 {
     public struct MeshFace
     {
-        public MeshFace(int a, int b, int c) : this(a, b, c, c) { }
         public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
-        public int A { get; set; }
-        public int B { get; set; }
-        public int C { get; set; }
-        public int D { get; set; }
-        public bool IsTriangle => C == D;
+        public int A { get; }
+        public int B { get; }
+        public int C { get; }
+        public int D { get; }
         public bool IsQuad => C != D;
-        public override string ToString() => IsQuad ? $"Q({A},{B},{C},{D})" : $"T({A},{B},{C})";
     }
 
-    public class MeshVertexList : IEnumerable<Point3d>
+    public class MeshVertexList
     {
         internal List<Point3d> L = new List<Point3d>();
         public int Count => L.Count;
-        public Point3d this[int index] { get => L[index]; set => L[index] = value; }
-        public int Add(double x, double y, double z) => Add(new Point3d(x, y, z));
-        public int Add(Point3d p) { L.Add(p); return L.Count - 1; }
-        public void AddVertices(IEnumerable<Point3d> pts) => L.AddRange(pts);
-        public bool SetVertex(int index, Point3d p) { L[index] = p; return true; }
-        public void Clear() => L.Clear();
-        public Point3d[] ToPoint3dArray() => L.ToArray();
-        public IEnumerator<Point3d> GetEnumerator() => L.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public int Add(double x, double y, double z) { L.Add(new Point3d(x, y, z)); return L.Count - 1; }
     }
 
-    public class MeshFaceList : IEnumerable<MeshFace>
+    public class MeshFaceList
     {
         internal List<MeshFace> L = new List<MeshFace>();
         public int Count => L.Count;
-        public int QuadCount => L.Count(f => f.IsQuad);
-        public int TriangleCount => L.Count(f => f.IsTriangle);
-        public MeshFace this[int index] { get => L[index]; set => L[index] = value; }
-        public int AddFace(int a, int b, int c) => AddFace(new MeshFace(a, b, c));
-        public int AddFace(int a, int b, int c, int d) => AddFace(new MeshFace(a, b, c, d));
-        public int AddFace(MeshFace f) { L.Add(f); return L.Count - 1; }
-        public void Clear() => L.Clear();
-        public IEnumerator<MeshFace> GetEnumerator() => L.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public int AddFace(int a, int b, int c, int d) { L.Add(new MeshFace(a, b, c, d)); return L.Count - 1; }
     }
 
     public class Mesh : GeometryBase
@@ -55,14 +33,6 @@ namespace Rhino.Geometry
         public MeshVertexList Vertices { get; private set; } = new MeshVertexList();
         public MeshFaceList Faces { get; private set; } = new MeshFaceList();
 
-        public override bool IsValid
-        {
-            get
-            {
-                int n = Vertices.Count;
-                return n >= 3 && Faces.Count > 0 && Faces.All(f => f.A >= 0 && f.B >= 0 && f.C >= 0 && f.D >= 0 && f.A < n && f.B < n && f.C < n && f.D < n);
-            }
-        }
         public override bool Transform(Transform xform) { for (int i = 0; i < Vertices.Count; i++) Vertices.L[i] = xform * Vertices.L[i]; return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.L);
         public override GeometryBase Duplicate()
@@ -71,15 +41,6 @@ namespace Rhino.Geometry
             m.Vertices = new MeshVertexList(); m.Vertices.L.AddRange(Vertices.L);
             m.Faces = new MeshFaceList(); m.Faces.L.AddRange(Faces.L);
             return m;
-        }
-        public Mesh DuplicateMesh() => (Mesh)Duplicate();
-        public bool Compact() => true;
-        public void Append(Mesh other)
-        {
-            if (other == null) return;
-            int o = Vertices.Count;
-            Vertices.L.AddRange(other.Vertices.L);
-            foreach (var f in other.Faces.L) Faces.L.Add(new MeshFace(f.A + o, f.B + o, f.C + o, f.D + o));
         }
 
         // Quads split along A-C.
@@ -102,45 +63,15 @@ namespace Rhino.Geometry
         public Brep() { }
         internal Brep(IEnumerable<Tri> tris) { T.AddRange(tris); }
 
-        public int TriangleCount => T.Count;
-        public override bool IsValid => T.Count > 0;
         public override bool Transform(Transform xform) { for (int i = 0; i < T.Count; i++) T[i] = T[i].Map(xform); return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => Geom.BoxOf(T);
         public override GeometryBase Duplicate() { var b = (Brep)CloneBase(); b.T = new List<Tri>(T); return b; }
-        public Brep DuplicateBrep() => (Brep)Duplicate();
-
-        // Closed when every edge is shared by exactly two triangles.
-        public bool IsSolid
-        {
-            get
-            {
-                var count = new Dictionary<(Point3d, Point3d), int>();
-                foreach (var t in T)
-                    for (int i = 0; i < 3; i++)
-                    {
-                        Point3d a = t[i], b = t[(i + 1) % 3];
-                        var key = Compare(a, b) < 0 ? (a, b) : (b, a);
-                        count[key] = count.TryGetValue(key, out var c) ? c + 1 : 1;
-                    }
-                return T.Count > 0 && count.Values.All(c => c == 2);
-            }
-        }
-        static int Compare(Point3d a, Point3d b) => a.X != b.X ? a.X.CompareTo(b.X) : a.Y != b.Y ? a.Y.CompareTo(b.Y) : a.Z.CompareTo(b.Z);
-
-        public Mesh ToMesh()
-        {
-            var m = new Mesh();
-            foreach (var t in T) { int i = m.Vertices.Add(t.A); m.Vertices.Add(t.B); m.Vertices.Add(t.C); m.Faces.AddFace(i, i + 1, i + 2); }
-            return m;
-        }
-
-        public static Brep CreateFromBox(BoundingBox box) => box.IsValid ? CreateFromBox(box.GetCorners()) : null;
 
         // Corners as BoundingBox.GetCorners orders them: bottom 0-3 counter-clockwise, top 4-7.
-        public static Brep CreateFromBox(IEnumerable<Point3d> corners)
+        public static Brep CreateFromBox(BoundingBox box)
         {
-            var c = corners?.ToArray();
-            if (c == null || c.Length != 8) return null;
+            if (!box.IsValid) return null;
+            var c = box.GetCorners();
             int[][] quads = { new[] { 0, 3, 2, 1 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 }, new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 } };
             var b = new Brep();
             foreach (var q in quads) { b.T.Add(new Tri(c[q[0]], c[q[1]], c[q[2]])); b.T.Add(new Tri(c[q[0]], c[q[2]], c[q[3]])); }
@@ -148,15 +79,7 @@ namespace Rhino.Geometry
         }
 
         public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles) => mesh == null ? null : new Brep(mesh.Triangles());
-        public static Brep CreateFromSurface(Surface surface) => surface == null ? null : surface is Extrusion e ? e.ToBrep(false) : new Brep(surface.T);
-
-        // One planar face per closed planar curve.
-        public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance)
-        {
-            if (inputLoop == null || !inputLoop.IsClosed || !inputLoop.IsPlanar(Math.Max(tolerance, 1e-9))) return null;
-            var t = Geom.Triangulate(inputLoop.P);
-            return t.Count > 0 ? new[] { new Brep(t) } : null;
-        }
+        public static Brep CreateFromSurface(Surface surface) => surface == null ? null : new Brep(surface.T);
     }
 
     public class Surface : GeometryBase
@@ -164,11 +87,9 @@ namespace Rhino.Geometry
         internal List<Tri> T = new List<Tri>();
         internal Surface() { }
 
-        public override bool IsValid => T.Count > 0;
         public override bool Transform(Transform xform) { for (int i = 0; i < T.Count; i++) T[i] = T[i].Map(xform); return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => Geom.BoxOf(T);
         public override GeometryBase Duplicate() { var s = (Surface)CloneBase(); s.T = new List<Tri>(T); return s; }
-        public Brep ToBrep() => Brep.CreateFromSurface(this);
 
         // The quads swept by each segment of the profile along the direction.
         public static Surface CreateExtrusion(Curve profile, Vector3d direction)
@@ -200,20 +121,12 @@ namespace Rhino.Geometry
         // Extrudes along the profile plane's normal (upward for curves in a horizontal plane).
         public static Extrusion Create(Curve planarCurve, double height, bool cap)
         {
-            if (planarCurve == null || !planarCurve.TryGetPlane(out var pl) || height == 0) return null;
+            if (planarCurve == null || !planarCurve.TryGetPlane(out var pl, 1e-6) || height == 0) return null;
             var e = new Extrusion { profile = planarCurve.DuplicateCurve(), path = pl.ZAxis * height, capped = cap && planarCurve.IsClosed };
             e.T = new List<Tri>(Sweep(e.profile.P, e.path));
             return e;
         }
 
-        public Vector3d PathVector => path;
-        public Point3d PathStart => profile?.PointAtStart ?? Point3d.Unset;
-        public Point3d PathEnd => PathStart + path;
-        public bool IsSolid => capped;
-        public int CapCount => capped ? 2 : 0;
-        public Curve Profile3d(int profileIndex, double s) { var c = profile.DuplicateCurve(); c.Transform(Geometry.Transform.Translation(path * s)); return c; }
-
-        public override bool IsValid => profile != null && profile.IsValid && !path.IsZero;
         public override bool Transform(Transform xform)
         {
             var o = profile.PointAtStart;

@@ -5,57 +5,28 @@ namespace Rhino
 {
     public enum UnitSystem
     {
-        None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5,
-        Microinches = 6, Mils = 7, Inches = 8, Feet = 9, Miles = 10, CustomUnits = 11,
-        Angstroms = 12, Nanometers = 13, Decimeters = 14, Dekameters = 15, Hectometers = 16,
-        Megameters = 17, Gigameters = 18, Yards = 19, PrinterPoints = 20, PrinterPicas = 21,
-        NauticalMiles = 22, AstronomicalUnits = 23, LightYears = 24, Parsecs = 25, Unset = 255
+        None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9
     }
 
     public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321e+308;
-        public const double ZeroTolerance = 2.3283064365386963e-10;
-        public const double SqrtEpsilon = 1.490116119385e-8;
-        public const double Epsilon = 2.2204460492503131e-16;
-        public const double DefaultAngleTolerance = Math.PI / 180.0;
 
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
         public static double Clamp(double v, double lo, double hi) => v < lo ? lo : (v > hi ? hi : v);
-        public static bool EpsilonEquals(double a, double b, double eps) => Math.Abs(a - b) <= eps;
 
         // Length of one unit in metres.
         static double Metres(UnitSystem u)
         {
             switch (u)
             {
-                case UnitSystem.Microns: return 1e-6;
                 case UnitSystem.Millimeters: return 1e-3;
                 case UnitSystem.Centimeters: return 1e-2;
                 case UnitSystem.Meters: return 1.0;
-                case UnitSystem.Kilometers: return 1e3;
-                case UnitSystem.Microinches: return 2.54e-8;
-                case UnitSystem.Mils: return 2.54e-5;
                 case UnitSystem.Inches: return 0.0254;
                 case UnitSystem.Feet: return 0.3048;
-                case UnitSystem.Miles: return 1609.344;
-                case UnitSystem.Angstroms: return 1e-10;
-                case UnitSystem.Nanometers: return 1e-9;
-                case UnitSystem.Decimeters: return 0.1;
-                case UnitSystem.Dekameters: return 10.0;
-                case UnitSystem.Hectometers: return 100.0;
-                case UnitSystem.Megameters: return 1e6;
-                case UnitSystem.Gigameters: return 1e9;
-                case UnitSystem.Yards: return 0.9144;
-                case UnitSystem.PrinterPoints: return 0.0254 / 72.0;
-                case UnitSystem.PrinterPicas: return 0.0254 / 6.0;
-                case UnitSystem.NauticalMiles: return 1852.0;
-                case UnitSystem.AstronomicalUnits: return 1.495978707e11;
-                case UnitSystem.LightYears: return 9.4607304725808e15;
-                case UnitSystem.Parsecs: return 3.08567758149137e16;
-                default: return 1.0; // None, CustomUnits, Unset
+                default: return 1.0; // None
             }
         }
 
@@ -70,15 +41,10 @@ namespace Rhino
 
 namespace Rhino.DocObjects
 {
-    // Only what annotations need: a name, its table index and the default text height.
+    // Only what annotations need: the default text height.
     public class DimensionStyle
     {
-        public string Name { get; set; } = "Default";
-        public int Index { get; set; }
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public double TextHeight { get; set; } = 1.0;
+        public double TextHeight { get; } = 1.0;
         public DimensionStyle() { }
-        public DimensionStyle(string name, int index) { Name = name; Index = index; }
-        public override string ToString() => Name;
     }
 }

@@ -7,11 +7,9 @@ namespace Rhino.Geometry
     [Flags]
     public enum TextJustification
     {
-        None = 0, Left = 1, Center = 2, Right = 4,
+        Left = 1, Center = 2, Right = 4,
         Bottom = 65536, Middle = 131072, Top = 262144,
-        BottomLeft = Bottom | Left, BottomCenter = Bottom | Center, BottomRight = Bottom | Right,
-        MiddleLeft = Middle | Left, MiddleCenter = Middle | Center, MiddleRight = Middle | Right,
-        TopLeft = Top | Left, TopCenter = Top | Center, TopRight = Top | Right
+        BottomLeft = Bottom | Left
     }
 
     // Text on a plane; its box is estimated: 0.6 * height per character along X, lines along Y.
@@ -22,23 +20,11 @@ namespace Rhino.Geometry
         public TextEntity() { }
         public Plane Plane { get; set; } = Plane.WorldXY;
         public string PlainText { get; set; } = "";
-        public string Text { get => PlainText; set => PlainText = value; }
         public double TextHeight { get; set; } = 1.0;
         public TextJustification Justification { get; set; } = TextJustification.BottomLeft;
-        public int DimensionStyleIndex { get; set; }
-        public Guid DimensionStyleId { get; set; }
-        public bool TextIsWrapped { get; set; }
-        public double FormatWidth { get; set; }
 
-        public static TextEntity Create(string text, Plane plane, DimensionStyle style, bool wrapped, double rectWidth, double rotationRadians)
-        {
-            if (rotationRadians != 0) plane.Rotate(rotationRadians, plane.ZAxis);
-            return new TextEntity
-            {
-                PlainText = text ?? "", Plane = plane, TextHeight = style != null && style.TextHeight > 0 ? style.TextHeight : 1.0,
-                DimensionStyleIndex = style?.Index ?? 0, DimensionStyleId = style?.Id ?? Guid.Empty, TextIsWrapped = wrapped, FormatWidth = rectWidth
-            };
-        }
+        public static TextEntity Create(string text, Plane plane, DimensionStyle style, bool wrapped, double rectWidth, double rotationRadians) =>
+            new TextEntity { PlainText = text ?? "", Plane = plane, TextHeight = style?.TextHeight ?? 1.0 };
 
         // Width and height of the text block in plane units.
         public void GetTextSize(out double width, out double height)
@@ -46,7 +32,6 @@ namespace Rhino.Geometry
             var lines = (PlainText ?? "").Replace("\r\n", "\n").Split('\n');
             int chars = 0; foreach (var l in lines) chars = Math.Max(chars, l.Length);
             width = CharWidthFactor * TextHeight * chars;
-            if (TextIsWrapped && FormatWidth > 0) width = Math.Min(width, FormatWidth);
             height = TextHeight * (1 + LineSpacingFactor * (lines.Length - 1));
         }
 
@@ -74,6 +59,5 @@ namespace Rhino.Geometry
             return true;
         }
         public override GeometryBase Duplicate() => CloneBase();
-        public override bool IsValid => PlainText != null && TextHeight > 0;
     }
 }

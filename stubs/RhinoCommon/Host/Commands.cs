@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4, ExitRhino = 0x0FFFFFFF }
+    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
     public enum RunMode { Interactive = 0, Scripted = 1 }
 
     public abstract class Command
@@ -46,7 +46,7 @@ namespace Rhino
 
         public PersistentSettings(string owner)
         {
-            path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoStandIn", owner + ".json");
+            path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "RhinoStandIn", owner + ".json");
             try { if (File.Exists(path)) values = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)); }
             catch (Exception) { }
         }

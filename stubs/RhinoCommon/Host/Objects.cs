@@ -80,8 +80,6 @@ namespace Rhino.DocObjects
         public RhinoObject Object() => doc.Objects.FindId(ObjectId);
         public GeometryBase Geometry() => Object()?.Geometry;
         public Curve Curve() => Geometry() as Curve;
-        public Brep Brep() => Geometry() as Brep;
-        public Mesh Mesh() => Geometry() as Mesh;
     }
 
     public class ObjectEnumeratorSettings
@@ -143,13 +141,11 @@ namespace Rhino.DocObjects.Tables
             return objectId;
         }
 
-        public bool Select(Guid objectId) => Select(objectId, true);
-
-        public bool Select(Guid objectId, bool select)
+        public bool Select(Guid objectId)
         {
             var obj = FindId(objectId);
             if (obj == null) return false;
-            obj.IsSelected = select;
+            obj.IsSelected = true;
             return true;
         }
 

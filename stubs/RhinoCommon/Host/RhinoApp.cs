@@ -31,8 +31,6 @@ namespace Rhino
             lock (history) history.Append(message).Append('\n');
         }
 
-        public static void WriteLine(string format, params object[] args) => WriteLine(string.Format(format, args));
-
         public static void ClearCommandHistoryWindow() { lock (history) history.Clear(); }
 
         public static void SetFocusToMainWindow() { }

@@ -31,7 +31,6 @@ namespace Rhino
         public ViewTable Views { get; }
         /// <summary>Names of the undo records begun so far, in order (driver's use).</summary>
         public IReadOnlyList<string> UndoRecordNames => undoRecords;
-        public bool IsDisposed { get; private set; }
 
         public static RhinoDoc CreateHeadless(string templateFileName) => new RhinoDoc();
 
@@ -46,6 +45,6 @@ namespace Rhino
 
         public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber != 0 && undoRecordSerialNumber <= undoSerial;
 
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 }

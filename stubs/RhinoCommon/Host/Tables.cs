@@ -31,19 +31,14 @@ namespace Rhino.DocObjects
 
     public class InstanceDefinition
     {
-        internal InstanceDefinition(string name, string description, Point3d basePoint, List<GeometryBase> geometry, List<ObjectAttributes> attributes)
+        internal InstanceDefinition(string name, List<GeometryBase> geometry)
         {
-            Name = name; Description = description; BasePoint = basePoint; Geometry = geometry; Attributes = attributes;
+            Name = name; Geometry = geometry;
         }
 
-        public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; }
-        public string Description { get; }
-        public Point3d BasePoint { get; }
         public int Index { get; internal set; }
         internal List<GeometryBase> Geometry { get; }
-        internal List<ObjectAttributes> Attributes { get; }
-        public int ObjectCount => Geometry.Count;
     }
 }
 
@@ -60,7 +55,6 @@ namespace Rhino.Geometry
             Xform = xform;
         }
 
-        public Guid ParentIdefId => definition.Id;
         public Transform Xform { get; private set; }
 
         public override bool Transform(Transform xform) { Xform = xform * Xform; return true; }
@@ -95,8 +89,6 @@ namespace Rhino.DocObjects.Tables
         public int FindByFullPath(string layerPath, int notFoundReturnValue) =>
             layers.FirstOrDefault(l => string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase))?.Index ?? notFoundReturnValue;
 
-        public Layer FindName(string layerName) => layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
-
         public int Add(Layer layer)
         {
             if (string.IsNullOrEmpty(layer?.Name) || FindByFullPath(layer.Name, -1) >= 0) return -1;
@@ -127,11 +119,10 @@ namespace Rhino.DocObjects.Tables
         public DimensionStyle Current { get; } = new DimensionStyle();
     }
 
-    public class InstanceDefinitionTable : IEnumerable<InstanceDefinition>
+    public class InstanceDefinitionTable
     {
         readonly List<InstanceDefinition> definitions = new List<InstanceDefinition>();
 
-        public int Count => definitions.Count;
         public InstanceDefinition this[int index] => index >= 0 && index < definitions.Count ? definitions[index] : null;
 
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
@@ -139,7 +130,7 @@ namespace Rhino.DocObjects.Tables
             if (string.IsNullOrEmpty(name) || Find(name) != null) return -1;
             var toOrigin = Transform.Translation(Point3d.Origin - basePoint);
             var geoms = geometry.Select(g => { var c = g.Duplicate(); c.Transform(toOrigin); return c; }).ToList();
-            var def = new InstanceDefinition(name, description, basePoint, geoms, attributes?.ToList() ?? new List<ObjectAttributes>());
+            var def = new InstanceDefinition(name, geoms);
             def.Index = definitions.Count;
             definitions.Add(def);
             return def.Index;
@@ -147,17 +138,13 @@ namespace Rhino.DocObjects.Tables
 
         public InstanceDefinition Find(string instanceDefinitionName) =>
             definitions.FirstOrDefault(d => string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
-
-        public IEnumerator<InstanceDefinition> GetEnumerator() => definitions.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ViewTable
     {
         internal ViewTable(RhinoDoc doc) { ActiveView = new RhinoView(doc); }
         public RhinoView ActiveView { get; set; }
-        public int RedrawCount { get; private set; }
-        public void Redraw() => RedrawCount++;
+        public void Redraw() { }
     }
 }
 

@@ -43,7 +43,6 @@ namespace Rhino.UI
         public string Path { get; }
         public int GroupCount => Groups.Count;
         public ToolbarGroup GetGroup(int index) => index >= 0 && index < Groups.Count ? Groups[index] : null;
-        public ToolbarGroup GetGroup(string name) => Groups.FirstOrDefault(g => g.Name == name);
     }
 
     public class ToolbarGroup
