@@ -204,9 +204,9 @@ namespace AutoSection.Tests
             LicenseManager.SendEulaAcceptance("m-1");
             LicenseManager.SendTrialData("q\"uote@x.example", "trial_signup");
             LicenseManager.SendUsageLog("{\"actionType\":\"Probe\"}");
-            Assert.Equal("eula_accepted", Body("POST /eula").GetProperty("action").GetString());
-            Assert.Equal("q\"uote@x.example", Body("POST /trial").GetProperty("email").GetString());
-            Assert.Equal("Probe", Body("POST /usage").GetProperty("actionType").GetString());
+            Assert.Equal("eula_accepted", Body("POST /eula {\"machineId\":\"m-1\"").GetProperty("action").GetString());
+            Assert.Equal("q\"uote@x.example", Body("POST /trial {\"email\":\"q").GetProperty("email").GetString());
+            Assert.Equal("Probe", Body("POST /usage {\"actionType\":\"Probe\"").GetProperty("actionType").GetString());
         }
 
         [Fact]
@@ -223,7 +223,7 @@ namespace AutoSection.Tests
         static JsonElement Body(string prefix)
         {
             var line = LicenseServer.WaitFor(prefix);
-            return JsonDocument.Parse(line.Substring(prefix.Length + 1)).RootElement;
+            return JsonDocument.Parse(line.Substring(line.IndexOf('{'))).RootElement;
         }
     }
 }
