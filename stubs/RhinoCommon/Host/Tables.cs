@@ -12,7 +12,6 @@ namespace Rhino.DocObjects
     public class Layer
     {
         public string Name { get; set; }
-        public string FullPath => Name;
         public System.Drawing.Color Color { get; set; } = System.Drawing.Color.Black;
         public int Index { get; internal set; } = -1;
     }
@@ -87,7 +86,7 @@ namespace Rhino.DocObjects.Tables
         public Layer this[int index] => index >= 0 && index < layers.Count ? layers[index] : null;
 
         public int FindByFullPath(string layerPath, int notFoundReturnValue) =>
-            layers.FirstOrDefault(l => string.Equals(l.FullPath, layerPath, StringComparison.OrdinalIgnoreCase))?.Index ?? notFoundReturnValue;
+            layers.FirstOrDefault(l => string.Equals(l.Name, layerPath, StringComparison.OrdinalIgnoreCase))?.Index ?? notFoundReturnValue;
 
         public int Add(Layer layer)
         {

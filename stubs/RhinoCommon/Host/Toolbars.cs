@@ -16,8 +16,6 @@ namespace Rhino.UI
     {
         readonly List<ToolbarFile> files = new List<ToolbarFile>();
 
-        public int Count => files.Count;
-
         /// <summary>Reads the .rui XML: one group per tool_bar_group element, each opened hidden.</summary>
         public ToolbarFile Open(string path)
         {
