@@ -670,6 +670,10 @@ namespace AutoSection
 
             Content = finalLayout;
 
+            // Runs before the LITE restrictions, so no saved value can lift the forced elevation
+            // count of 2.
+            LoadSettings();
+
             // --- APPLY LITE RESTRICTIONS ---
 
             // Make Bicycles paths locked for LITE version
@@ -773,10 +777,6 @@ namespace AutoSection
                 Rhino.RhinoApp.RunScript("! _Export", true);
             };
 
-            // Runs after the LITE restrictions, so saved values can overwrite the forced elevation
-            // count of 2 and the grid and table settings, even though those controls stay
-            // disabled.
-            LoadSettings();
             // Runs last so that labels reflect selections held over in the shared logic from an
             // earlier session. It also sets the Update button's initial state.
             RefreshUIStatus();

@@ -1036,11 +1036,12 @@ namespace AutoSection {
                 var waterLine = waterCurves[i];
                 double bottomZ = defaultBottomZ;
 
-                // A lower water level below this one limits its depth
+                // A lower water level limits this one's depth only where it lies under it: its
+                // closest point falls inside this level, not at one of its ends.
                 for (int j = i + 1; j < waterCurves.Count; j++) {
                     var lower = waterCurves[j];
                     waterLine.ClosestPoint(lower.PointAt(0.5), out double t);
-                    if (t >= waterLine.Domain.Min && t <= waterLine.Domain.Max) {
+                    if (t > waterLine.Domain.Min && t < waterLine.Domain.Max) {
                         bottomZ = lower.PointAtStart.Z;
                         break;
                     }

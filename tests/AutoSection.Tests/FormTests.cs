@@ -154,6 +154,18 @@ namespace AutoSection.Tests
         }
 
         [Fact]
+        public void SavedElevationCountDoesNotLiftTheLiteLimit()
+        {
+            File.WriteAllLines(PrefsPath, new[] { "TextSize=3", "ElevCount=4", "Slopes=False" });
+            var form = FormWithSite();
+            Assert.Equal(2, form.numElevationCount.Value);
+            Assert.Equal(3, form.dropTextSize.SelectedIndex);
+            Assert.False(form.chkSlopes.Checked);
+            form.btnUpdate.PerformClick();
+            Assert.Equal(4, TextsOn("SEC-Annotations").Count(t => t.StartsWith("+")));
+        }
+
+        [Fact]
         public void PurchaseLinkOpensTheStoreWithTheSavedEmail()
         {
             var form = OpenSectionForm();

@@ -242,9 +242,31 @@ namespace AutoSection.Tests
             Assert.True(((Curve)Assert.Single(OnLayer("SEC-Objects")).Geometry).IsClosed);
             Assert.Contains("+15.00", TextsOn("SEC-Annotations"));
             Assert.Single(OnLayer("SEC-Masks"));
-            Assert.NotEmpty(OnLayer("SEC-WATER-Level1"));
+            // The upper level stops at the lower one.
+            Assert.Equal(9.375, AreaMassProperties.Compute(((Hatch)Assert.Single(OnLayer("SEC-WATER-Level1")).Geometry).Boundary).Area, 3);
             var lower = (Hatch)Assert.Single(OnLayer("SEC-WATER-Level2")).Geometry;
             Assert.Equal(3.125, AreaMassProperties.Compute(lower.Boundary).Area, 3);
+        }
+
+        [Fact]
+        public void ASeparateLowerPondLeavesTheHigherOneAsItIs()
+        {
+            CurveId = Doc.Objects.AddLine(new Line(new Point3d(0, 0, 0), new Point3d(100, 0, 0)));
+            var ground = Doc.Objects.AddMesh(Grid(0, 100, -20, 20, 1, x => 5));
+            var higher = Doc.Objects.AddMesh(Grid(10, 30, -20, 20, 1, x => 6.5));
+            var lower = Doc.Objects.AddMesh(Grid(35, 44, -20, 20, 1, x => 5.6));
+            double HigherPondArea(params Guid[] ponds)
+            {
+                var logic = NewLogic(ground, null);
+                foreach (var pond in ponds) logic.WaterElements.Add(Ref(pond));
+                logic.GenerateSection(Doc);
+                var hatch = (Hatch)Assert.Single(OnLayer("SEC-WATER-Level1")).Geometry;
+                logic.ClearGeneratedCurves(Doc);
+                return AreaMassProperties.Compute(hatch.Boundary).Area;
+            }
+            double alone = HigherPondArea(higher);
+            Assert.Equal(30, alone, 3);
+            Assert.Equal(alone, HigherPondArea(higher, lower), 6);
         }
 
         [Fact]

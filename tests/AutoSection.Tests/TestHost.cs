@@ -138,7 +138,7 @@ namespace AutoSection.Tests
             form.Children.OfType<Button>().Where(b => b.Text == "Select...").ElementAt(selectButton).PerformClick();
         }
 
-        // --- The site of the geometry issue (metres) ---
+        // --- The site (metres): flat existing ground at 10, planned ground falling 4% from 12, cut along x from 0 to 100 ---
 
         protected static Mesh Grid(double x0, double x1, double y0, double y1, int columns, Func<double, double> z)
         {
