@@ -77,12 +77,13 @@ namespace AutoSection
                 string cuttingCurvesCountStr = logic.CuttingCurves.Count.ToString();
                 string treesCountStr = logic.TreeElements.Count.ToString();
                 // Quotes become apostrophes and line breaks are removed so the message stays
-                // inside one JSON string literal; backslashes are not handled.
-                string safeErrorMessage = errorMessage.Replace("\"", "'").Replace("\n", " ").Replace("\r", "");
+                // inside one JSON string literal; backslashes and other control characters are
+                // escaped.
+                string safeErrorMessage = JsonEncodedText.Encode(errorMessage.Replace("\"", "'").Replace("\n", " ").Replace("\r", ""), System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString();
 
 
-                // Values are spliced in without JSON escaping, so every string field must already
-                // be free of quotes and backslashes for the result to parse.
+                // Values other than the error message are spliced in without JSON escaping, so they
+                // must already be free of quotes and backslashes for the result to parse.
                 string json = $"{{" +
                               $"\"machineId\":\"{machineId}\"," +
                               $"\"licenseType\":\"{licenseType}\"," +
@@ -93,7 +94,7 @@ namespace AutoSection
                               $"\"rhinoVersion\":\"{rhinoVer}\"," +
                               $"\"pluginVersion\":\"1.0.0\"," +
                               $"\"sectionLengthM\":{sectionLengthMStr}," +
-                              $"\"errorMessage\":\"{errorMessage.Replace("\"", "'").Replace("\n", " ").Replace("\r", "")}\"," +
+                              $"\"errorMessage\":\"{safeErrorMessage}\"," +
                               $"\"trialDaysLeft\":{trialDaysLeft}," +
                               $"\"featuresUsed\":{{" +
                                   $"\"water\":{waterStr}," +

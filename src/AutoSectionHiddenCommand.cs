@@ -47,10 +47,11 @@ namespace AutoSection
                     // being wiped, and a failed job never reruns.
                     PendingLogic     = null;
                     ProgressCallback = null;
-                    // OnComplete is invoked before it is cleared, so it fires once per run, even
-                    // when generation throws.
-                    OnComplete?.Invoke();
+                    // OnComplete is cleared before it is invoked, so it fires once per run, even
+                    // when generation throws, and a handler it sets for a queued job is kept.
+                    var onComplete   = OnComplete;
                     OnComplete       = null;
+                    onComplete?.Invoke();
                 }
             }
             // Success is returned even with no pending job.

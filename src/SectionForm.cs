@@ -802,7 +802,7 @@ namespace AutoSection
                 lblCurveStatus.Text = $"{_logic.CuttingCurves.Count} Curve(s) Selected";
                 lblCurveStatus.TextColor = Colors.Green;
             }
-            else { lblCurveStatus.Text = "None"; lblCurveStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.CuttingCurves.Count == 0) { lblCurveStatus.Text = "None"; lblCurveStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectExistTopoClick(object sender, EventArgs e)
@@ -817,7 +817,7 @@ namespace AutoSection
                 lblExistTopoStatus.Text = "1 Object Selected";
                 lblExistTopoStatus.TextColor = Colors.Green;
             }
-            else { lblExistTopoStatus.Text = "None"; lblExistTopoStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.ExistingTopo == null) { lblExistTopoStatus.Text = "None"; lblExistTopoStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectPlanTopoClick(object sender, EventArgs e)
@@ -832,7 +832,7 @@ namespace AutoSection
                 lblPlanTopoStatus.Text = "1 Object Selected";
                 lblPlanTopoStatus.TextColor = Colors.Green;
             }
-            else { lblPlanTopoStatus.Text = "None"; lblPlanTopoStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.PlannedTopo == null) { lblPlanTopoStatus.Text = "None"; lblPlanTopoStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectAddElementsClick(object sender, EventArgs e)
@@ -860,7 +860,7 @@ namespace AutoSection
                     lblAddElementsStatus.TextColor = Colors.Green;
                 }
             }
-            else { lblAddElementsStatus.Text = "None"; lblAddElementsStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.AdditionalElements.Count == 0) { lblAddElementsStatus.Text = "None"; lblAddElementsStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectPropertyClick(object sender, EventArgs e)
@@ -876,7 +876,7 @@ namespace AutoSection
                 lblPropertyLineStatus.Text = "Boundary Selected";
                 lblPropertyLineStatus.TextColor = Colors.Green;
             }
-            else { lblPropertyLineStatus.Text = "None"; lblPropertyLineStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.PropertyLines.Count == 0) { lblPropertyLineStatus.Text = "None"; lblPropertyLineStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
 
@@ -903,7 +903,7 @@ namespace AutoSection
                     lblPeopleStatus.TextColor = Colors.Green;
                 }
             }
-            else { lblPeopleStatus.Text = "None"; lblPeopleStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.WalkingSurfaces.Count == 0) { lblPeopleStatus.Text = "None"; lblPeopleStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectBicyclesClick(object sender, EventArgs e)
@@ -929,7 +929,7 @@ namespace AutoSection
                     lblBicycleStatus.TextColor = Colors.Green;
                 }
             }
-            else { lblBicycleStatus.Text = "None"; lblBicycleStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.BicycleSurfaces.Count == 0) { lblBicycleStatus.Text = "None"; lblBicycleStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectWaterClick(object sender, EventArgs e)
@@ -955,7 +955,7 @@ namespace AutoSection
                     lblWaterStatus.TextColor = Colors.Green;
                 }
             }
-            else { lblWaterStatus.Text = "None"; lblWaterStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.WaterElements.Count == 0) { lblWaterStatus.Text = "None"; lblWaterStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
         }
 
         private void OnSelectTreesClick(object sender, EventArgs e)
@@ -975,7 +975,7 @@ namespace AutoSection
             {
                 var objs = go.Objects().ToList();
                 // A successful pick replaces the previous trees instead of adding to them.
-                // Cancelling leaves the old list in place but sets the label to None.
+                // Cancelling leaves the old list and its label in place.
                 _logic.TreeElements.Clear();
                 
                 int maxAllowed = 2;
@@ -995,7 +995,7 @@ namespace AutoSection
                     lblTreeStatus.TextColor = Colors.Green;
                 }
             }
-            else { lblTreeStatus.Text = "None"; lblTreeStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
+            else if (_logic.TreeElements.Count == 0) { lblTreeStatus.Text = "None"; lblTreeStatus.TextColor = new Eto.Drawing.Color(0.6f, 0.6f, 0.6f, 1); }
 
             // The form is shown again only after the limit message box closes.
             Visible = true;
@@ -1016,10 +1016,11 @@ namespace AutoSection
             try
             {
                 // Maps the dropdown index to the scale factor sent to the logic. Any index outside
-                // 0 to 3, including -1 for no selection, falls back to 0.30.
+                // 0 to 3, including -1 for no selection, falls back to 0.30. Medium is the logic's
+                // own default of 0.8.
                 if (dropTextSize.SelectedIndex == 0) _logic.TextScaleFactor = 0.15;
                 else if (dropTextSize.SelectedIndex == 1) _logic.TextScaleFactor = 0.30;
-                else if (dropTextSize.SelectedIndex == 2) _logic.TextScaleFactor = 0.30;
+                else if (dropTextSize.SelectedIndex == 2) _logic.TextScaleFactor = 0.8;
                 else if (dropTextSize.SelectedIndex == 3) _logic.TextScaleFactor = 2.0;
                 else _logic.TextScaleFactor = 0.30; // Default fallback
                 

@@ -205,7 +205,7 @@ namespace AutoSection {
             var go = new GetObject();
             go.SetCommandPrompt("Select cutting Curves (Max 10)");
             go.GeometryFilter = ObjectType.Curve;
-            go.GetMultiple(1, 1);
+            go.GetMultiple(1, 10);
             
             if (go.CommandResult() == Rhino.Commands.Result.Success) {
                 CuttingCurves.Clear();
@@ -220,7 +220,7 @@ namespace AutoSection {
             var go = new GetObject();
             go.SetCommandPrompt("Select Property Lines / Boundaries (Max 5)");
             go.GeometryFilter = ObjectType.Curve;
-            go.GetMultiple(1, 1);
+            go.GetMultiple(1, 5);
             if (go.CommandResult() == Rhino.Commands.Result.Success) {
                 PropertyLines.Clear();
                 for (int i = 0; i < go.ObjectCount; i++) {
@@ -242,7 +242,7 @@ namespace AutoSection {
             go.EnablePreSelect(false, true);
             go.AcceptNothing(true);
             go.SubObjectSelect = false;
-            go.GetMultiple(1, 1);
+            go.GetMultiple(1, 0);
             if (go.CommandResult() == Rhino.Commands.Result.Success) {
                 if (!append) WalkingSurfaces.Clear();
                 for (int i = 0; i < go.ObjectCount; i++) {
@@ -277,7 +277,7 @@ namespace AutoSection {
             go.GeometryFilter = ObjectType.Surface | ObjectType.Brep | ObjectType.Mesh;
             go.EnablePreSelect(false, true);
             go.AcceptNothing(true);
-            go.GetMultiple(1, 1);
+            go.GetMultiple(1, 0);
             if (go.CommandResult() == Rhino.Commands.Result.Success) {
                 if (!append) WaterElements.Clear();
                 for (int i = 0; i < go.ObjectCount; i++) {
@@ -504,7 +504,7 @@ namespace AutoSection {
                     doc.Views.Redraw();
                 }
             }
-            catch (Exception ex) { Rhino.RhinoApp.WriteLine("Error: " + ex.Message); }
+            catch (Exception ex) { Rhino.RhinoApp.WriteLine("Error: " + ex.Message); throw; }
             Rhino.RhinoApp.WriteLine("LOGIC SUCCESS: Sections generated.");
         }
 

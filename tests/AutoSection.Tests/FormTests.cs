@@ -29,6 +29,11 @@ namespace AutoSection.Tests
             Assert.Equal("1 Object Selected", form.lblExistTopoStatus.Text);
             Assert.True(form.btnUpdate.Enabled);
 
+            // Several cutting curves in one pick.
+            Pick(form, 0, CurveId, Doc.Objects.AddLine(new Line(new Point3d(0, 10, 0), new Point3d(100, 10, 0))));
+            Assert.Equal("2 Curve(s) Selected", form.lblCurveStatus.Text);
+            Assert.Equal(2, Logic.CuttingCurves.Count);
+
             // Escape: no pick.
             form.Children.OfType<Button>().Where(b => b.Text == "Select...").ElementAt(2).PerformClick();
             Assert.Equal("None", form.lblPlanTopoStatus.Text);
@@ -180,7 +185,7 @@ namespace AutoSection.Tests
         {
             var form = FormWithSite();
             var scales = new[] { 0, 1, 2, 3, -1 }.Select(i => { form.dropTextSize.SelectedIndex = i; form.btnUpdate.PerformClick(); return Logic.TextScaleFactor; });
-            Assert.Equal(new[] { 0.15, 0.30, 0.30, 2.0, 0.30 }, scales.ToArray());
+            Assert.Equal(new[] { 0.15, 0.30, 0.8, 2.0, 0.30 }, scales.ToArray());
         }
 
         [Fact]

@@ -189,6 +189,18 @@ namespace AutoSection.Tests
             Assert.Equal(Result.Success, RhinoApp.LastCommandResult);
             Assert.Equal(count, Doc.Objects.Count);
             Assert.Single(Doc.UndoRecordNames);
+
+            // A completion handler may queue a follow-up job with a handler of its own.
+            bool followUpCompleted = false;
+            AutoSectionHiddenCommand.PendingLogic = NewLogic(ExistingId, PlannedId);
+            AutoSectionHiddenCommand.OnComplete = () =>
+            {
+                AutoSectionHiddenCommand.PendingLogic = NewLogic(ExistingId, PlannedId);
+                AutoSectionHiddenCommand.OnComplete = () => followUpCompleted = true;
+            };
+            RhinoApp.RunScript("AutoSectionHidden", false);
+            RhinoApp.RunScript("AutoSectionHidden", false);
+            Assert.True(followUpCompleted);
         }
 
         [Fact]
@@ -275,16 +287,18 @@ namespace AutoSection.Tests
             AddSite();
             var slab = Doc.Objects.AddBrep(Box(20, 40, -5, 5, 12, 12.5));
             var logic = NewLogic(ExistingId, PlannedId);
-            logic.PropertyLines.Add(Ref(Doc.Objects.AddLine(new Line(new Point3d(30, -10, 0), new Point3d(30, 10, 0)))));
+            Rhino.Input.Custom.GetObject.PickQueue.Enqueue(new[] { 30, 70 }.Select(x => Doc.Objects.AddLine(new Line(new Point3d(x, -10, 0), new Point3d(x, 10, 0)))).ToArray());
+            Assert.Equal(Result.Success, logic.SelectPropertyLine(Doc));
             logic.PropertyLineText = "Lot 7";
             logic.BicycleSurfaces.Add(Ref(slab));
             logic.IncludeCyclists = true;
             AutoSectionHiddenCommand.PendingLogic = logic;
             RhinoApp.RunScript("AutoSectionHidden", false);
 
-            var line = Assert.Single(OnLayer("SEC-PropertyLine"), o => o.Geometry is Curve);
-            Assert.Equal(System.Drawing.Color.Orange, line.Attributes.ObjectColor);
-            Assert.Equal(new[] { "Lot 7" }, TextsOn("SEC-PropertyLine"));
+            var lines = OnLayer("SEC-PropertyLine").Where(o => o.Geometry is Curve).ToList();
+            Assert.Equal(2, lines.Count);
+            Assert.All(lines, line => Assert.Equal(System.Drawing.Color.Orange, line.Attributes.ObjectColor));
+            Assert.Equal(new[] { "Lot 7", "Lot 7" }, TextsOn("SEC-PropertyLine"));
             Assert.NotEmpty(OnLayer("SEC-BICYCLES"));
         }
 
