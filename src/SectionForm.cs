@@ -52,7 +52,7 @@ namespace AutoSection
 
         public Button btnUpdate;
         public Button btnExport; 
-        public Button btnZoomToSection; // <-- NY KNAPP
+        public Button btnZoomToSection;
         public NumericStepper numSlopeThreshold;
         public NumericStepper numSlopeTolerance;
         public NumericStepper numElevationCount;
@@ -80,9 +80,9 @@ namespace AutoSection
             var headerFont = SystemFonts.Bold(9);
             var normalFont = SystemFonts.Default(10);
             var boldFont = SystemFonts.Bold(10);
-            var italicFont = new Eto.Drawing.Font(SystemFonts.Default().Family, 10, Eto.Drawing.FontStyle.Italic); // NYTT
+            var italicFont = new Eto.Drawing.Font(SystemFonts.Default().Family, 10, Eto.Drawing.FontStyle.Italic);
 
-            // 1. COMPONENTS
+            // COMPONENTS
 
             var lblCurveHeader = new Label
             {
@@ -293,7 +293,7 @@ namespace AutoSection
                 if (!isChecked) _logic.BicycleSurfaces.Clear();
             };
 
-            // 2. Property Line Section (Opt-in Boundary)
+            // Property Line Section (Opt-in Boundary)
             chkIncludePropertyLine = new CheckBox
             {
                 Text = "Add Property Boundary",
@@ -339,7 +339,7 @@ namespace AutoSection
                 if (!isChecked) _logic.ClearPropertyLine();
             };
 
-            // 3. Options
+            // Options
             dropTextSize = new DropDown { Font = normalFont };
             dropTextSize.Items.Add("Tiny");
             dropTextSize.Items.Add("Small");
@@ -422,7 +422,7 @@ namespace AutoSection
             };
             chkSlopeWarning.CheckedChanged += (s, e) => UpdateSlopeWarningUI();
 
-            // --- NYTT: Knapp för att zooma på Section ---
+            // --- Knapp för att zooma på Section ---
             btnZoomToSection = new Button { Text = "🔍 Find", Font = normalFont, Enabled = false, Height = 30 };
 
             var btnCancel = new Button { Text = "Cancel", Font = normalFont, Height = 30 };
@@ -485,7 +485,7 @@ namespace AutoSection
             optionsSplit.Add(rightColLayout, xscale: true);
             optionsSplit.EndHorizontal();
 
-            // --- NYTT: Gör Advanced Settings sammanfällbart (Default stängt) ---
+            // --- Gör Advanced Settings sammanfällbart (Default stängt) ---
             var advancedExpander = new Expander
             {
                 Header = new Label { Text = "⚙\uFE0F Advanced Settings", Font = SystemFonts.Bold(11), TextColor = Colors.DodgerBlue },
@@ -700,7 +700,7 @@ namespace AutoSection
             btnSelectCurve.Click += OnSelectCurveClick;
             btnSelectExistTopo.Click += OnSelectExistTopoClick;
             btnSelectPlanTopo.Click += OnSelectPlanTopoClick;
-            btnSelectAddElements.Click += OnSelectAddElementsClick; // NY
+            btnSelectAddElements.Click += OnSelectAddElementsClick;
             btnSelectWater.Click += OnSelectWaterClick;
             btnSelectProperty.Click += OnSelectPropertyClick;
             btnSelectTrees.Click += OnSelectTreesClick;
@@ -711,7 +711,7 @@ namespace AutoSection
             btnUpdate.Click += OnUpdateClick;
             btnOk.Click += OnOkClick;
 
-            // --- NYTT: ZOOM KLICK ---
+            // --- ZOOM KLICK ---
             btnZoomToSection.Click += (s, e) =>
             {
                 var doc = RhinoDoc.ActiveDoc;
@@ -757,7 +757,7 @@ namespace AutoSection
                 if (view != null) view.Redraw();
             };
 
-            // --- NYTT: EXPORT KLICK ---
+            // --- EXPORT KLICK ---
             btnExport.Click += (s, e) => {
                 AnalyticsManager.LogAction("Export", _logic, 0, true, "", 0);
                 
@@ -1033,7 +1033,7 @@ namespace AutoSection
                 _logic.IncludeGrid = chkIncludeGrid.Checked ?? false;
                 _logic.IncludeTrees = chkIncludeTrees.Checked ?? false;
                 _logic.IncludePeople = chkIncludePeople.Checked ?? false; 
-                _logic.IncludeCyclists = chkIncludeBicycles.Checked ?? false; // NYTT
+                _logic.IncludeCyclists = chkIncludeBicycles.Checked ?? false;
                 _logic.IncludeEarthworkTable = chkIncludeTable.Checked ?? false;
                 _logic.PropertyLineText = txtPropertyLineName.Text;
 
@@ -1073,24 +1073,24 @@ namespace AutoSection
                 doc.EndUndoRecord(undoRecord);
 
                 // Hämta antal återstående dagar för loggen
-                int actualDepth = 0;
+                int trialDaysLeft = 0;
                 bool isReg = AutoSection.AutoSectionCommand.Instance.Settings.GetBool("Trial_Registered", false);
-                int bufferDays = isReg ? 14 : 7;
+                int trialDays = isReg ? 14 : 7;
                 
-                var insRaw = AutoSection.AutoSectionCommand.Instance.Settings.GetString("Trial_InstallDate", "");
+                var installDateText = AutoSection.AutoSectionCommand.Instance.Settings.GetString("Trial_InstallDate", "");
                 // TryParse keeps a missing or malformed stored date from throwing inside the
                 // finally block, where an exception would skip the analytics call and the focus
                 // reset.
-                if (DateTime.TryParse(insRaw, out DateTime insDate))
+                if (DateTime.TryParse(installDateText, out DateTime installDate))
                 {
-                    // Days left is the buffer (14 if registered, 7 otherwise) minus whole days
+                    // Days left is the trial length (14 if registered, 7 otherwise) minus whole days
                     // since install, floored at 0. For example, a registered install 5 days ago
                     // gives 14 - 5 = 9, and an unregistered install 10 days ago gives max(0, 7 -
                     // 10) = 0. An unparsable or missing install date leaves the value at 0.
-                    actualDepth = Math.Max(0, bufferDays - (LicenseManager.GetNetworkTime() - insDate).Days);
+                    trialDaysLeft = Math.Max(0, trialDays - (LicenseManager.GetNetworkTime() - installDate).Days);
                 }
 
-                var _ = AnalyticsManager.LogAction("Update", _logic, sw.ElapsedMilliseconds, success, errMsg, actualDepth);
+                var _ = AnalyticsManager.LogAction("Update", _logic, sw.ElapsedMilliseconds, success, errMsg, trialDaysLeft);
                 RhinoApp.SetFocusToMainWindow(); // Return focus to main window
             }
         }
@@ -1137,7 +1137,7 @@ namespace AutoSection
             }
         }
 
-        // --- NYTT: Moderna inställningsfunktioner ---
+        // --- Inställningsfunktioner ---
 
         private string GetSettingsPath()
         {
