@@ -311,7 +311,7 @@ namespace AutoSection {
             if (ExistingTopo == null && PlannedTopo == null) return;
 
             try {
-                // 1. Initial Cleanup: Ensure we have a clean slate
+                // Initial Cleanup: Ensure we have a clean slate
                 doc.Objects.UnselectAll();
                 // Everything from the previous run is removed before any new section is drawn.
                 ClearGeneratedCurves(doc);
@@ -354,16 +354,16 @@ namespace AutoSection {
 
                     if (WalkingSurfaces != null && WalkingSurfaces.Count > 0) {
                         foreach (var ws in WalkingSurfaces) {
-                            var boj = ws.Object(); if (boj == null) continue;
-                            var layerColor = doc.Layers[boj.Attributes.LayerIndex].Color;
+                            var surfaceObj = ws.Object(); if (surfaceObj == null) continue;
+                            var layerColor = doc.Layers[surfaceObj.Attributes.LayerIndex].Color;
                             ProcessSingleSection(doc, ws, layerColor, "Walking", cc, false, i + 1, new List<Point3d>(), new List<Point3d>());
                         }
                     }
 
                     if (BicycleSurfaces != null && BicycleSurfaces.Count > 0) {
                         foreach (var bm in BicycleSurfaces) {
-                            var boj = bm.Object(); if (boj == null) continue;
-                            var layerColor = doc.Layers[boj.Attributes.LayerIndex].Color;
+                            var surfaceObj = bm.Object(); if (surfaceObj == null) continue;
+                            var layerColor = doc.Layers[surfaceObj.Attributes.LayerIndex].Color;
                             ProcessSingleSection(doc, bm, layerColor, "Walking", cc, false, i + 1, new List<Point3d>(), new List<Point3d>());
                         }
                     }
@@ -466,17 +466,17 @@ namespace AutoSection {
                         doc.Objects.Transform(id, flipTransform, true);
                     }
 
-                    var rLayout = BoundingBox.Empty;
+                    var layoutBox = BoundingBox.Empty;
                     foreach (var id in sectionIds) {
                         var obj = doc.Objects.FindId(id);
-                        if (obj != null) rLayout.Union(obj.Geometry.GetBoundingBox(true));
+                        if (obj != null) layoutBox.Union(obj.Geometry.GetBoundingBox(true));
                     }
-                    if (rLayout.IsValid) {
+                    if (layoutBox.IsValid) {
                         // Each section is shifted so its lowest Y sits at the running stack
                         // position. Sections are stacked upward in world Y, one after another.
-                        double dy2 = currentPos.Y - rLayout.Min.Y;
-                        var shift2 = Transform.Translation(0, dy2, 0);
-                        foreach (var id in sectionIds) doc.Objects.Transform(id, shift2, true);
+                        double dy = currentPos.Y - layoutBox.Min.Y;
+                        var stackShift = Transform.Translation(0, dy, 0);
+                        foreach (var id in sectionIds) doc.Objects.Transform(id, stackShift, true);
 
                         foreach (var id in sectionIds) {
                             var obj = doc.Objects.FindId(id);
@@ -485,15 +485,15 @@ namespace AutoSection {
                             // after the layout move, so it is along world Z, perpendicular to the
                             // flattened drawing.
                             if (doc.Layers[obj.Attributes.LayerIndex].Name == "SEC-PEOPLE") {
-                                var flip3D = Transform.Translation(0, 0, 0.09);
-                                doc.Objects.Transform(id, flip3D, true);
+                                var peopleShift = Transform.Translation(0, 0, 0.09);
+                                doc.Objects.Transform(id, peopleShift, true);
                             }
                         }
 
                         // The next section starts one section height plus a scaled gap of 120
                         // above this one. That gap is 96 in meters at the default text scale.
                         double stackGap = GetSmartTextHeight(doc, 120.0);
-                        double sectionHeight = rLayout.Max.Y - rLayout.Min.Y;
+                        double sectionHeight = layoutBox.Max.Y - layoutBox.Min.Y;
                         currentPos.Y += sectionHeight + stackGap;
                     } else {
                         // When a section produced nothing, the stack position still advances, by
@@ -577,7 +577,7 @@ namespace AutoSection {
             Func<double, string> fmt = (z) => z >= 0 ? "+" + z.ToString("F2") : z.ToString("F2");
 
             // Distribute evenly across the middle section of the cut (e.g., from 10% to 90% of the length)
-            var t_list = new List<double>();
+            var tValues = new List<double>();
             // Labels are spread from 10 % to 90 % of the cut length. With 4 points the parameters
             // are 0.1, 0.367, 0.633 and 0.9; with 1 point the label sits at 0.5; with 0 there are
             // no labels.
@@ -585,15 +585,14 @@ namespace AutoSection {
                 double startT = 0.1;
                 double endT = 0.9;
                 if (ElevationPointCount == 1) {
-                    t_list.Add(0.5);
+                    tValues.Add(0.5);
                 } else {
                     double step = (endT - startT) / (ElevationPointCount - 1);
                     for (int i = 0; i < ElevationPointCount; i++) {
-                        t_list.Add(startT + i * step);
+                        tValues.Add(startT + i * step);
                     }
                 }
             }
-            var tValues = t_list.ToArray();
 
             double textHeight = GetSmartTextHeight(doc, 1.5);
             double tinyOffset = GetSmartTextHeight(doc, 0.6); // Increased offset to look clean and standard
@@ -798,7 +797,7 @@ namespace AutoSection {
             var intersections = Rhino.Geometry.Intersect.Intersection.CurveCurve(c1, c2, doc.ModelAbsoluteTolerance, 0.0);
             if (intersections != null && intersections.Count > 0) {
                 double textHeight = GetSmartTextHeight(doc, 5.0);
-                double textWeight = GetSmartTextHeight(doc, 3.5);
+                double labelHeight = GetSmartTextHeight(doc, 3.5);
                 double lineOffset = GetSmartTextHeight(doc, 1.5);
                 double textOffset = GetSmartTextHeight(doc, 1.5);
                 foreach (var ix in intersections) {
@@ -817,7 +816,7 @@ namespace AutoSection {
                     var textPlane = new Plane(location, Vector3d.ZAxis, alongDir);
                     textPlane.Origin = textPlane.Origin + (alongDir * textOffset); 
                     var te = TextEntity.Create(PropertyLineText, textPlane, doc.DimStyles.Current, false, 0, 0);
-                    te.TextHeight = textWeight;
+                    te.TextHeight = labelHeight;
                     te.Justification = TextJustification.Left | TextJustification.Bottom;
                     Guid id2 = doc.Objects.AddText(te, attr);
                     GeneratedCurveIds.Add(id2);
@@ -929,7 +928,7 @@ namespace AutoSection {
                                 // The slope is rounded to the nearest half percent: 7.3 % becomes
                                 // Round(14.6) / 2 = 7.5 %. This rounded value, not the raw slope,
                                 // is both printed and compared with SlopeWarningThreshold.
-                                double step = Math.Round((slope * 2.0), MidpointRounding.AwayFromZero) / 2.0;
+                                double roundedSlope = Math.Round((slope * 2.0), MidpointRounding.AwayFromZero) / 2.0;
                                 var edgeDir = p2 - p1; edgeDir.Unitize();
                                 var textDir = edgeDir;
                                 // The text direction is flipped to agree with the cut direction so
@@ -952,14 +951,14 @@ namespace AutoSection {
                                     double roundedRatio = Math.Round(ratio * 2.0, MidpointRounding.AwayFromZero) / 2.0;
                                     text = roundedRatio % 1 == 0 ? $"1:{roundedRatio:F0}" : $"1:{roundedRatio:F1}";
                                 } else {
-                                    text = $"{step:F1}%";
+                                    text = $"{roundedSlope:F1}%";
                                 }
 
                                 var te = TextEntity.Create(text, textPlane, doc.DimStyles.Current, false, 0, 0);
                                 te.TextHeight = GetSmartTextHeight(doc, 1.5);
                                 te.Justification = TextJustification.Center | TextJustification.Bottom;
                                 
-                                if (WarnSteepSlope && step > SlopeWarningThreshold) te.SetUserString("Steep", "Yes");
+                                if (WarnSteepSlope && roundedSlope > SlopeWarningThreshold) te.SetUserString("Steep", "Yes");
                                 
                                 // Each call emits at most one slope label and one arrow, even when
                                 // the cut crosses several curves or runs.
@@ -993,7 +992,7 @@ namespace AutoSection {
                                         // closed triangle D, E, B, F, D.
                                         var arrowPts = new Point3d[] { A, D, E, B, F, D };
                                         var arrowCrv = new PolylineCurve(arrowPts);
-                                        if (WarnSteepSlope && step > SlopeWarningThreshold) arrowCrv.SetUserString("Steep", "Yes");
+                                        if (WarnSteepSlope && roundedSlope > SlopeWarningThreshold) arrowCrv.SetUserString("Steep", "Yes");
                                         arrowCurves.Add(arrowCrv);
                                     }
                                 }
@@ -1238,13 +1237,13 @@ namespace AutoSection {
 
             // The join tolerance is 100 times the model tolerance, capped at the equivalent of 0.1
             // m. For example, a tolerance of 0.001 m gives min(0.1, 0.1) = 0.1.
-            double tempDepth = 0.1;
-            if (doc.ModelUnitSystem == Rhino.UnitSystem.Millimeters) tempDepth = 100.0;
-            else if (doc.ModelUnitSystem == Rhino.UnitSystem.Centimeters) tempDepth = 10.0;
+            double maxJoinTol = 0.1;
+            if (doc.ModelUnitSystem == Rhino.UnitSystem.Millimeters) maxJoinTol = 100.0;
+            else if (doc.ModelUnitSystem == Rhino.UnitSystem.Centimeters) maxJoinTol = 10.0;
             
-            double boxExt = Math.Min(tol * 100.0, tempDepth);
+            double joinTol = Math.Min(tol * 100.0, maxJoinTol);
             
-            var joinedPC = Curve.JoinCurves(new List<Curve> { pc }, boxExt);
+            var joinedPC = Curve.JoinCurves(new List<Curve> { pc }, joinTol);
             // An open result returns null. ProcessWaterElements then draws no water for this
             // section.
             if (joinedPC != null && joinedPC.Length > 0 && joinedPC[0].IsClosed) {
@@ -1494,7 +1493,7 @@ namespace AutoSection {
             double tol = GetSmartTextHeight(doc, 2.5);
 
             foreach (var surfRef in BicycleSurfaces) {
-                var boj = surfRef.Object(); if (boj == null) continue;
+                var surfaceObj = surfRef.Object(); if (surfaceObj == null) continue;
                 
                 var intersections = RunIntersection(surfRef, cutCurve, doc);
                 if (intersections == null || intersections.Count == 0) continue;
@@ -1520,9 +1519,9 @@ namespace AutoSection {
                         // VERIFY IF THE SURFACE IS AT WALKABLE BICYCLE ZONE (only slightly above intersection)
                         var ray = new Ray3d(mid + new Vector3d(0, 0, 0.05), Vector3d.ZAxis);
                         Point3d[] hits = null;
-                        if (boj.Geometry is Brep brep) {
+                        if (surfaceObj.Geometry is Brep brep) {
                             hits = Rhino.Geometry.Intersect.Intersection.RayShoot(ray, new[] { brep }, 1);
-                        } else if (boj.Geometry is Mesh mesh) {
+                        } else if (surfaceObj.Geometry is Mesh mesh) {
                             hits = Rhino.Geometry.Intersect.Intersection.RayShoot(ray, new[] { mesh }, 1);
                         }
                         
@@ -1570,8 +1569,8 @@ namespace AutoSection {
                 var def = doc.InstanceDefinitions.Find(defName);
                 
                 if (def == null) {
-                    var cutterDoc = RhinoDoc.OpenHeadless(randomBicyclePath);
-                    if (cutterDoc != null) {
+                    var assetDoc = RhinoDoc.OpenHeadless(randomBicyclePath);
+                    if (assetDoc != null) {
                         var geoms = new List<GeometryBase>();
                         var attrs = new List<ObjectAttributes>();
                         
@@ -1579,10 +1578,10 @@ namespace AutoSection {
                         
                         // Asset geometry is scaled from the asset file's units into the document's
                         // units. Only curves and hatches are copied into the block.
-                        double bScale = RhinoMath.UnitScale(cutterDoc.ModelUnitSystem, doc.ModelUnitSystem);
+                        double bScale = RhinoMath.UnitScale(assetDoc.ModelUnitSystem, doc.ModelUnitSystem);
                         var bScaleXform = Transform.Scale(Point3d.Origin, bScale);
                         
-                        foreach (var ro in cutterDoc.Objects) {
+                        foreach (var ro in assetDoc.Objects) {
                             var a = ro.Attributes.Duplicate();
                             a.LayerIndex = defBicycleLayerIndex;
                             var g = ro.Geometry.Duplicate();
@@ -1601,7 +1600,7 @@ namespace AutoSection {
                         }
                         doc.InstanceDefinitions.Add(defName, "", Point3d.Origin, geoms, attrs);
                         def = doc.InstanceDefinitions.Find(defName);
-                        cutterDoc.Dispose();
+                        assetDoc.Dispose();
                     }
                 }
                 
@@ -1636,7 +1635,7 @@ namespace AutoSection {
             double maxDist = GetSmartTextHeight(doc, 45.0);
 
             foreach (var surfRef in WalkingSurfaces) {
-                var boj = surfRef.Object(); if (boj == null) continue;
+                var surfaceObj = surfRef.Object(); if (surfaceObj == null) continue;
                 
                 var intersections = RunIntersection(surfRef, cutCurve, doc);
                 if (intersections == null) continue;
@@ -1660,9 +1659,9 @@ namespace AutoSection {
                         // VERIFY IF THE SURFACE IS AT WALKABLE LEVEL (only slightly above intersection)
                         var ray = new Ray3d(mid + new Vector3d(0, 0, 0.05), Vector3d.ZAxis);
                         Point3d[] hits = null;
-                        if (boj.Geometry is Brep brep) {
+                        if (surfaceObj.Geometry is Brep brep) {
                             hits = Rhino.Geometry.Intersect.Intersection.RayShoot(ray, new[] { brep }, 1);
-                        } else if (boj.Geometry is Mesh mesh) {
+                        } else if (surfaceObj.Geometry is Mesh mesh) {
                             hits = Rhino.Geometry.Intersect.Intersection.RayShoot(ray, new[] { mesh }, 1);
                         }
                         
@@ -1725,17 +1724,17 @@ namespace AutoSection {
                 var def = doc.InstanceDefinitions.Find(defName);
                 
                 if (def == null) {
-                    var cutterDoc = RhinoDoc.OpenHeadless(randomPersonPath);
-                    if (cutterDoc != null) {
+                    var assetDoc = RhinoDoc.OpenHeadless(randomPersonPath);
+                    if (assetDoc != null) {
                         var geoms = new List<GeometryBase>();
                         var attrs = new List<ObjectAttributes>();
                         
                         int defPeopleLayerIndex = GetOrCreateLayer(doc, "SEC-PEOPLE", System.Drawing.Color.Black);
                         
-                        double pScale = RhinoMath.UnitScale(cutterDoc.ModelUnitSystem, doc.ModelUnitSystem);
+                        double pScale = RhinoMath.UnitScale(assetDoc.ModelUnitSystem, doc.ModelUnitSystem);
                         var pScaleXform = Transform.Scale(Point3d.Origin, pScale);
                         
-                        foreach (var ro in cutterDoc.Objects) {
+                        foreach (var ro in assetDoc.Objects) {
                             var a = ro.Attributes.Duplicate();
                             a.LayerIndex = defPeopleLayerIndex;
                             var g = ro.Geometry.Duplicate();
@@ -1754,7 +1753,7 @@ namespace AutoSection {
                         }
                         doc.InstanceDefinitions.Add(defName, "", Point3d.Origin, geoms, attrs);
                         def = doc.InstanceDefinitions.Find(defName);
-                        cutterDoc.Dispose();
+                        assetDoc.Dispose();
                     }
                 }
                 
