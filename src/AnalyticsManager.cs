@@ -72,10 +72,6 @@ namespace AutoSection
                 string showSlopeRatioStr = logic.ShowSlopeRatio.ToString().ToLower();
                 string showSlopeArrowStr = logic.ShowSlopeArrow.ToString().ToLower();
                 string warnSteepSlopeStr = logic.WarnSteepSlope.ToString().ToLower();
-                // Reading Count here throws if CuttingCurves is null; the exception is swallowed
-                // by the outer catch and no record is sent.
-                string cuttingCurvesCountStr = logic.CuttingCurves.Count.ToString();
-                string treesCountStr = logic.TreeElements.Count.ToString();
                 // Quotes become apostrophes and line breaks are removed so the message stays
                 // inside one JSON string literal; backslashes and other control characters are
                 // escaped.
