@@ -323,12 +323,12 @@ Any violation of this agreement will result in immediate termination of your lic
                 TextAlignment = TextAlignment.Center 
             };
 
-            string warningProp = isExpired 
+            string infoText = isExpired 
                 ? "Your trial has expired.\nPlease purchase the PRO version to continue."
                 : $"Welcome to AutoSection! You have {daysRemaining} day(s) remaining.\n\nEnter your email to INSTANTLY upgrade your trial to 14 days!";
             var infoLabel = new Label 
             { 
-                Text = warningProp, 
+                Text = infoText, 
                 Font = textFont, 
                 TextColor = isExpired ? Colors.Red : Colors.Black,
                 TextAlignment = TextAlignment.Center,
